@@ -191,7 +191,7 @@ internal sealed partial class MainForm
 
                     _viewerDocumentReady = true;
                     _retainViewerSidebarDropPreview = false;
-                    ClearViewerSidebarDropPreview(resumeAutomaticRefresh: true);
+                    ClearViewerSidebarDropPreview(force: true);
                     // Kept as a task so later steps can await the presentation sync started here.
                     _viewerPresentationReady = SyncViewerPresentationAsync();
                     if (_documentOpenStopwatch is not null)
@@ -385,7 +385,7 @@ internal sealed partial class MainForm
                 case "error":
                     _viewerDocumentReady = false;
                     _retainViewerSidebarDropPreview = false;
-                    ClearViewerSidebarDropPreview(resumeAutomaticRefresh: true);
+                    ClearViewerSidebarDropPreview(force: true);
                     var errorMessage = root.TryGetProperty("message", out var errorElement)
                         ? errorElement.GetString()
                         : "Unbekannter Fehler";
@@ -635,7 +635,7 @@ internal sealed partial class MainForm
             // The first file serves as the base and the rest are appended; the null argument means
             // there are no earlier page origins to carry over.
             var combined = await Task.Run(() => PdfMerge.Append(PdfWorkspace.Open(files[0]).BuildPdf(),
-                files[1..], files[0], null));
+                files.Skip(1).ToArray(), files[0], null));
             await ShowMergeDocumentAsync(combined, 0, combined.BuildPdf());
             UpdateTitle();
             SetStatus($"{files.Length} PDFs mit {combined.PageCount} Seiten geöffnet – noch nicht gespeichert.");

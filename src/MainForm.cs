@@ -19,7 +19,7 @@ internal sealed partial class MainForm : Form
 
     internal async Task CaptureViewerForTestAsync(string outputPath)
     {
-        await using var output = new FileStream(
+        using var output = new FileStream(
             outputPath,
             FileMode.Create,
             FileAccess.Write,
@@ -390,6 +390,7 @@ internal sealed partial class MainForm : Form
         if (initialWorkspaceTask == null)
         {
             await webViewTask;
+            _ = RunStartupUpdateCheckAsync();
             return;
         }
 

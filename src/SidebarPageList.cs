@@ -35,6 +35,14 @@ internal sealed class SidebarPageList : ListBox {
 
   internal bool SmoothPaintingEnabled => DoubleBuffered;
 
+  // Mono's Windows Forms has no Control.DeviceDpi; the control's graphics report the same resolution.
+  private new int DeviceDpi {
+    get {
+      using Graphics graphics = CreateGraphics();
+      return (int)Math.Round(graphics.DpiX);
+    }
+  }
+
   protected override void OnPaint(PaintEventArgs e) {
     e.Graphics.Clear(BackColor);
     // Starts two rows above TopIndex because content moved by the gap can reach into view from
@@ -388,7 +396,7 @@ internal sealed class SidebarPageList : ListBox {
       }
     }
     finally {
-      SendMessage(Handle, WmSetRedraw, new nint(1), nint.Zero);
+      SendMessage(Handle, WmSetRedraw, (nint)1, nint.Zero);
     }
     Invalidate();
   }

@@ -57,3 +57,5 @@ sealed class UpdateService {
 }
 
 enum UpdateOutcome { NotInstalled, Current, Ready, Failed }
+
+sealed record UpdateResult(UpdateOutcome Outcome, string Version);
