@@ -99,7 +99,9 @@ internal static class PdfMerge
         try
         {
             document = PdfReader.Open(stream, mode);
-            if (document.SecuritySettings.IsEncrypted)
+            // PDFsharp reports IsEncrypted as false once a file is open; an encrypted file still
+            // carries its encryption dictionary.
+            if (document.SecuritySettings.IsEncrypted || document.SecurityHandler.Elements.ContainsKey("/Filter"))
                 throw new InvalidDataException(
                     $"{label} ist verschlüsselt. Kennwortgeschützte PDF-Dateien können nicht zusammengeführt werden.");
             if (document.PageCount < 1)

@@ -60,7 +60,12 @@ static class WindowsIntegration {
         using var openWithProgIds = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.pdf\OpenWithProgids")!;
         // An empty value of kind None is all OpenWithProgids needs; the value name alone links the
         // ProgId to .pdf.
-        openWithProgIds.SetValue(ProgId, System.Array.Empty<byte>(), RegistryValueKind.None);
+        try {
+            openWithProgIds.SetValue(ProgId, System.Array.Empty<byte>(), RegistryValueKind.None);
+        } catch (System.ArgumentException) {
+            // Mono's registry has no kind None; an empty binary value links the ProgId the same way.
+            openWithProgIds.SetValue(ProgId, System.Array.Empty<byte>(), RegistryValueKind.Binary);
+        }
     }
 
     /// <summary>Entry in Settings > Default apps (PDF, "File" capability).</summary>
