@@ -546,12 +546,12 @@ internal sealed partial class MainForm : Form
         {
             await _webView.ExecuteScriptAsync("window.caltefenDownload(" + JsonSerializer.Serialize(token) + ");");
             var downloadedPath = await _pendingDownload.Task.WaitAsync(TimeSpan.FromSeconds(45));
-            // The viewer may hold pages in a rearranged display order. _viewerLogicalOrder maps
-            // each position to a page index, and any entry that differs from its position means
-            // the downloaded file is in viewer order and must be rewritten into logical order. For
-            // example, [0,2,1] swaps the second and third pages, while [0,1,2] or an empty array
-            // leaves the file untouched.
-            if (_viewerLogicalOrder.Length > 0 && _viewerLogicalOrder.Where((page, index) => page != index).Any())
+            // The viewer may show its loaded pages rearranged, or fewer of them after a delete.
+            // _viewerLogicalOrder maps each shown position to a loaded page index; while it is set,
+            // the downloaded file (all loaded pages in loaded order) is rewritten into logical
+            // order. For example, [0,2,1] swaps the second and third pages, [0,1] of three loaded
+            // pages drops the third, and an empty array leaves the file untouched.
+            if (_viewerLogicalOrder.Length > 0)
             {
                 var bytes = await File.ReadAllBytesAsync(downloadedPath);
                 var order = _viewerLogicalOrder.ToArray();

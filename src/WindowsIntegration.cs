@@ -63,8 +63,8 @@ static class WindowsIntegration {
         try {
             openWithProgIds.SetValue(ProgId, System.Array.Empty<byte>(), RegistryValueKind.None);
         } catch (System.ArgumentException) {
-            // Mono's registry has no kind None; an empty binary value links the ProgId the same way.
-            openWithProgIds.SetValue(ProgId, System.Array.Empty<byte>(), RegistryValueKind.Binary);
+            // Mono's registry has no kind None; an empty string value links the ProgId the same way.
+            openWithProgIds.SetValue(ProgId, "", RegistryValueKind.String);
         }
     }
 
