@@ -207,6 +207,22 @@ public class MainFormJobsTests : IClassFixture<AppSession>
     }
 
     [Fact]
+    public void Save_ViewerDownloadErrorReachesTheProgramAtOnce()
+    {
+        _app.Open("fehler.pdf", Drei);
+        try
+        {
+            _app.Ui(() => _app.Form.VerifyImmediateDownloadErrorForTestAsync()).Wait();
+        }
+        finally
+        {
+            // The seam replaced the page's download function; a fresh page has it again.
+            _app.Script("location.reload();").Wait();
+            WaitForScript("typeof window.caltefenOpen", "\"function\"");
+        }
+    }
+
+    [Fact]
     public void Export_SelectedPagesToNewFileButNeverOverTheOriginal()
     {
         var original = _app.Open("export.pdf", Drei);
