@@ -1,13 +1,19 @@
 /*
  * Stand-in for the Win32 entry points calteFen P/Invokes from user32.dll and gdi32.dll, which Mono
  * on Linux does not have. App.config maps those DLLs to this library (Mono's dllmap). Each call
- * returns as Windows would let it succeed; the work itself belongs to Windows and is not rebuilt:
- * - SendMessage (WM_SETREDRAW, LB_SETITEMHEIGHT): Mono's list box keeps its own item heights.
+ * returns as Windows would let it succeed; of the work itself only what the program needs is done:
+ * - SendMessage: LB_SETITEMHEIGHT sets the item's height in Mono's managed ListBox and lays it out
+ *   again, as Windows does, through listbox.cs (caltefen-win32-listbox.dll beside this library),
+ *   called with Mono's embedding API; the mono_* symbols come from the running mono process.
+ *   WM_SETREDRAW and other messages do nothing.
  * - GetIconInfo, CreateIconIndirect, DestroyIcon, DestroyCursor, DeleteObject: the page drag
  *   cursor; CreateIconIndirect hands out a real X cursor (a plain move cursor, not the drawn pill)
  *   so that Mono can show it.
  * - SetForegroundWindow, ShowWindowAsync: the window manager decides; the calls report success.
  */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <stdio.h>
 #include <stdint.h>
 #include <string.h>
 #include <X11/Xlib.h>
@@ -23,8 +29,41 @@ typedef struct {
 
 static Display *display;
 
+#define LB_SETITEMHEIGHT 0x01A0
+
+/* The part of Mono's embedding API used here (headers in mono/metadata), its types kept opaque. */
+void *mono_domain_get(void);
+void *mono_domain_assembly_open(void *domain, const char *path);
+void *mono_assembly_get_image(void *assembly);
+void *mono_method_desc_new(const char *name, int include_namespace);
+void *mono_method_desc_search_in_image(void *desc, void *image);
+void *mono_runtime_invoke(void *method, void *object, void **params, void **exception);
+
+static void *set_item_height;
+
 intptr_t SendMessage(intptr_t window, int32_t message, intptr_t w_param, intptr_t l_param)
 {
+    if (message != LB_SETITEMHEIGHT)
+        return 0;
+    if (set_item_height == NULL) {
+        Dl_info self;
+        const char *slash;
+        char path[4096];
+        if (!dladdr((void *)SendMessage, &self) || (slash = strrchr(self.dli_fname, '/')) == NULL)
+            return 0;
+        snprintf(path, sizeof path, "%.*s/caltefen-win32-listbox.dll",
+                 (int)(slash - self.dli_fname), self.dli_fname);
+        void *assembly = mono_domain_assembly_open(mono_domain_get(), path);
+        if (assembly == NULL)
+            return 0;
+        set_item_height = mono_method_desc_search_in_image(
+            mono_method_desc_new("ListBoxItemHeight:Set", 0), mono_assembly_get_image(assembly));
+        if (set_item_height == NULL)
+            return 0;
+    }
+    int32_t index = (int32_t)w_param, height = (int32_t)l_param;
+    void *params[] = { &window, &index, &height }, *exception = NULL;
+    mono_runtime_invoke(set_item_height, NULL, params, &exception);
     return 0;
 }
 

@@ -42,11 +42,13 @@ public class StartTests
         using var files = new TempDir();
         var first = files.Write("erste.pdf", TextPdfs.Make("Eins"));
         var second = files.Write("zweite.pdf", TextPdfs.Make("Zwei"));
-        using var running = Start($"\"{first}\"", files.Root);
+        // The instance's own data folder; its browser may still write there after it is ended.
+        var dataHome = Path.Combine(Path.GetTempPath(), "calteFen.Tests.data");
+        using var running = Start($"\"{first}\"", dataHome);
         try
         {
             WaitForWindow("erste.pdf");
-            using var handOver = Start($"\"{second}\"", files.Root);
+            using var handOver = Start($"\"{second}\"", dataHome);
             Assert.True(handOver.WaitForExit(20000), "Der zweite Start hat sich nicht beendet.");
             WaitForWindow("zweite.pdf");
             Assert.False(running.HasExited);
