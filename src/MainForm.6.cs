@@ -537,7 +537,8 @@ internal sealed partial class MainForm : Form
                 using var outline = new Pen(Color.FromArgb(0, 95, 184), 2);
                 graphics.DrawRectangle(outline, Rectangle.Inflate(header, -1, -1));
             }
-            TextRenderer.DrawText(graphics, GroupHeaderText(eventArgs.Index), new Font(Font, FontStyle.Bold),
+            using var headerFont = new Font(Font, FontStyle.Bold);
+            TextRenderer.DrawText(graphics, GroupHeaderText(eventArgs.Index), headerFont,
                 new Rectangle(header.Left + 8, header.Top, header.Width - 12, header.Height), textBrush.Color,
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
