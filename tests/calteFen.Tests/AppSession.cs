@@ -60,7 +60,9 @@ public sealed class AppSession : IDisposable
         {
             if (dialog.GetType().Name != "MessageBoxForm")
             {
-                DialogHandler?.Invoke(dialog);
+                // A fault in a handler closes its dialog: thrown from a timer tick, it would stop the timer under Mono.
+                try { DialogHandler?.Invoke(dialog); }
+                catch (Exception exception) { dialog.DialogResult = DialogResult.Cancel; lock (_messages) _messages.Add("DialogHandler: " + exception.Message); }
                 continue;
             }
             var type = dialog.GetType();
@@ -182,16 +184,40 @@ internal static class TextPdfs
     }
 
     /// <summary>The text of each page, read back with poppler's pdftotext.</summary>
-    public static string[] Read(string path)
+    public static string[] Read(string path) =>
+        Run("pdftotext", $"-layout \"{path}\" -").Split('\f').Select(Words).Where(page => page.Length > 0).ToArray();
+
+    /// <summary>The text of each page of a printed PDF, whose pages are images: rendered with pdftoppm, read with tesseract.</summary>
+    public static string[] ReadPrinted(string path)
     {
-        using var process = Process.Start(new ProcessStartInfo("pdftotext", $"-layout \"{path}\" -")
+        var prefix = Path.Combine(Path.GetTempPath(), "calteFen-druck-" + Guid.NewGuid().ToString("N"));
+        Run("pdftoppm", $"-r 100 -gray -png \"{path}\" \"{prefix}\"");
+        var pages = Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(prefix) + "-*.png").OrderBy(page => page).ToArray();
+        try
+        {
+            return pages.Select(page => Words(Run("tesseract", $"\"{page}\" -"))).ToArray();
+        }
+        finally
+        {
+            foreach (var page in pages)
+                File.Delete(page);
+        }
+    }
+
+    private static string Words(string text) => string.Join(" ", text.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+
+    private static string Run(string program, string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(program, arguments)
         {
             RedirectStandardOutput = true,
+            RedirectStandardError = true,
             UseShellExecute = false
         })!;
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginErrorReadLine();
         var text = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        return text.Split('\f').Select(page => string.Join(" ", page.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries)))
-            .Where(page => page.Length > 0).ToArray();
+        return text;
     }
 }

@@ -306,6 +306,37 @@ public class MainFormJobsTests : IClassFixture<AppSession>
     }
 
     [Fact]
+    public void ClassicPrint_SendsChosenPagesAndCopiesToPrinterOrIsCancelled()
+    {
+        _app.Open("drucken.pdf", Drei);
+        _app.DialogHandler = dialog => dialog.DialogResult = DialogResult.Cancel;
+        _app.Call("PrintWithClassicDialogAsync").Wait();
+        Assert.Equal("Drucken abgebrochen.", _app.Status);
+
+        var output = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+        var before = Directory.Exists(output) ? Directory.GetFiles(output).Length : 0;
+        _app.DialogHandler = dialog =>
+        {
+            var controls = Descendants(dialog).ToArray();
+            controls.OfType<ComboBox>().First().SelectedItem = "PDF";
+            controls.OfType<RadioButton>().Single(radio => radio.Text.Replace("&", "") == "Pages").Checked = true;
+            var range = controls.OfType<TextBox>().ToArray();
+            range[0].Text = "2";
+            range[1].Text = "3";
+            controls.OfType<NumericUpDown>().First().Value = 2;
+            ((Button)dialog.AcceptButton!).PerformClick();
+        };
+        _app.Call("PrintWithClassicDialogAsync").Wait();
+
+        Assert.Equal("Druckauftrag an „PDF“ gesendet.", _app.Status);
+        _app.WaitUntil(() => Directory.Exists(output) && Directory.GetFiles(output).Length > before, "Druckerausgabe", 60);
+        var printed = Directory.GetFiles(output).OrderBy(File.GetLastWriteTimeUtc).Last();
+        // The viewer prints its pages as images; cups-pdf writes the file while the job runs.
+        _app.WaitUntil(() => TextPdfs.ReadPrinted(printed).Length == 4, "Druckausgabe fertig", 60);
+        Assert.Equal(["Zweite Birne", "Dritte Kirsche", "Zweite Birne", "Dritte Kirsche"], TextPdfs.ReadPrinted(printed));
+    }
+
+    [Fact]
     public void Updates_ManualCheckReportsNotInstalled()
     {
         _app.Call("CheckForUpdatesAsync", true).Wait();
