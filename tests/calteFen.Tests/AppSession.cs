@@ -185,17 +185,17 @@ internal static class TextPdfs
 
     /// <summary>The text of each page, read back with poppler's pdftotext.</summary>
     public static string[] Read(string path) =>
-        Run("pdftotext", $"-layout \"{path}\" -").Split('\f').Select(Words).Where(page => page.Length > 0).ToArray();
+        Tools.Run("pdftotext", $"-layout \"{path}\" -").Split('\f').Select(Words).Where(page => page.Length > 0).ToArray();
 
     /// <summary>The text of each page of a printed PDF, whose pages are images: rendered with pdftoppm, read with tesseract.</summary>
     public static string[] ReadPrinted(string path)
     {
         var prefix = Path.Combine(Path.GetTempPath(), "calteFen-druck-" + Guid.NewGuid().ToString("N"));
-        Run("pdftoppm", $"-r 100 -gray -png \"{path}\" \"{prefix}\"");
+        Tools.Run("pdftoppm", $"-r 100 -gray -png \"{path}\" \"{prefix}\"");
         var pages = Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(prefix) + "-*.png").OrderBy(page => page).ToArray();
         try
         {
-            return pages.Select(page => Words(Run("tesseract", $"\"{page}\" -"))).ToArray();
+            return pages.Select(page => Words(Tools.Run("tesseract", $"\"{page}\" -"))).ToArray();
         }
         finally
         {
@@ -205,8 +205,12 @@ internal static class TextPdfs
     }
 
     private static string Words(string text) => string.Join(" ", text.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+}
 
-    private static string Run(string program, string arguments)
+/// <summary>Runs a command-line tool and returns what it writes to standard output.</summary>
+internal static class Tools
+{
+    public static string Run(string program, string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(program, arguments)
         {

@@ -177,11 +177,7 @@ public class MainFormJobsTests : IClassFixture<AppSession>
         Assert.Contains("Hallo", TextPdfs.Read(_app.SaveAs("geschrieben.pdf"))[0]);
     }
 
-    private static void XdoTool(string arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false })!;
-        process.WaitForExit();
-    }
+    private static void XdoTool(string arguments) => Tools.Run("xdotool", arguments);
 
     [Fact]
     public void Save_InPlaceAndAsRefusingReadOnlyOriginal()

@@ -73,14 +73,7 @@ public class StartTests
         var stopwatch = Stopwatch.StartNew();
         while (true)
         {
-            using var search = Process.Start(new ProcessStartInfo("xdotool", $"search --name \"{title}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            })!;
-            var found = search.StandardOutput.ReadToEnd().Trim().Length > 0;
-            search.WaitForExit();
-            if (found)
+            if (Tools.Run("xdotool", $"search --name \"{title}\"").Trim().Length > 0)
                 return;
             Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(60), "Kein Fenster „" + title + "“.");
             Thread.Sleep(250);
