@@ -222,6 +222,21 @@ internal sealed partial class MainForm : Form
         }
     }
 
+    /// <summary>
+    /// Mono's Form asks for a visible window whenever its handle is recreated, as ShowInTaskbar
+    /// does in HideInBackground, even while the form is hidden; Windows leaves it hidden.
+    /// </summary>
+    protected override CreateParams CreateParams
+    {
+        get
+        {
+            var parameters = base.CreateParams;
+            if (RecreatingHandle && !Visible)
+                parameters.Style &= ~0x10000000; // WS_VISIBLE
+            return parameters;
+        }
+    }
+
     /// <summary>True while an action runs or the print preview is open; commands then wait.</summary>
     private bool IsInteractionBlocked => _busy || _printUiOpen;
 

@@ -360,11 +360,17 @@ public class MainFormJobsTests : IClassFixture<AppSession>
 
         _app.Ui(() => { _app.Form.Close(); return true; });
         _app.WaitUntil(() => !_app.Form.Visible && _app.Workspace is null, "im Hintergrund");
+        // Judged by the screen: no window of calteFen is mapped.
+        Thread.Sleep(500);
+        Assert.Equal("", VisibleWindows());
         Assert.Contains(_app.TakeMessages(), message => message.Contains("Vor dem Schließen speichern?"));
         Assert.Empty(Directory.GetFiles(previews, "*.pdf"));
 
         var next = _app.Files.Write("weiter.pdf", Drei);
         _app.Form.HandleExternalOpenRequest(next);
         _app.WaitUntil(() => _app.Form.Visible && _app.Workspace?.FilePath == next && _app.Get<bool>("_viewerDocumentReady"), "wieder geöffnet");
+        Assert.NotEqual("", VisibleWindows());
     }
+
+    private static string VisibleWindows() => Tools.Run("xdotool", "search --onlyvisible --name calteFen").Trim();
 }
