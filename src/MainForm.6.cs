@@ -457,6 +457,9 @@ internal sealed partial class MainForm : Form
             _pageList.Items.Clear();
             if (_workspace is not null)
                 _pageList.Items.AddRange(_workspace.Pages.Cast<object>().ToArray());
+            // Each row is measured again at its new index: Windows does so for the new items, Mono
+            // keeps a height with its item object until the owner-drawn list is refreshed.
+            _pageList.Refresh();
         }
         finally
         {

@@ -122,7 +122,12 @@ public class MainFormJobsTests : IClassFixture<AppSession>
         WaitForPageCount(2);
         Assert.Equal(["Erste Apfel", "Zweite Birne"], TextPdfs.Read(_app.SaveAs("geloescht.pdf")));
 
-        _app.Open("eine.pdf", TextPdfs.Make("Nur"));
+        // The group's first page goes: the next one carries the group header.
+        _app.Idle();
+        Select(0);
+        _app.Call("DeleteSelectedAsync").Wait();
+        WaitForPageCount(1);
+        AssertSidebarRowsMeasuredAtTheirIndex();
         _app.Call("DeleteSelectedAsync").Wait();
         Assert.Contains(_app.TakeMessages(), message => message.EndsWith("Die letzte Seite kann nicht gelöscht werden."));
         Assert.Equal(1, _app.Workspace.PageCount);
@@ -134,12 +139,28 @@ public class MainFormJobsTests : IClassFixture<AppSession>
         _app.Open("ordnen.pdf", Drei);
         Select(0);
         _app.Call("MoveSelectedAsync", 1).Wait();
+        AssertSidebarRowsMeasuredAtTheirIndex();
         // Dragging page 3 before page 1 in the overview.
         Post("{type: 'viewer-page-drop', pages: [3], insertion: 0, targetPage: 1}");
         _app.WaitUntil(() => !_app.Get<bool>("_busy") && _app.Workspace.Pages[0].SourceIndex == 2, "Übersicht verschoben");
 
+        AssertSidebarRowsMeasuredAtTheirIndex();
+
         Assert.Equal(["Dritte Kirsche", "Zweite Birne", "Erste Apfel"], TextPdfs.Read(_app.SaveAs("geordnet.pdf")));
     }
+
+    /// <summary>Each sidebar row is as high as the window's MeasureItem handler gives for its index now.</summary>
+    private void AssertSidebarRowsMeasuredAtTheirIndex() => _app.Ui(() =>
+    {
+        using var graphics = PageList.CreateGraphics();
+        var measure = typeof(MainForm).GetMethod("PageListOnMeasureItem", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        var rows = Enumerable.Range(0, PageList.Items.Count).ToArray();
+        var measured = rows.Select(index => new MeasureItemEventArgs(graphics, index, 0)).ToArray();
+        foreach (var row in measured)
+            measure.Invoke(_app.Form, [PageList, row]);
+        Assert.Equal(measured.Select(row => row.ItemHeight), rows.Select(index => PageList.GetItemRectangle(index).Height));
+        return true;
+    });
 
     [Fact]
     public void PdfGroups_PageMenuCreatesGroupAndMarkedPdfsMergeBack()
