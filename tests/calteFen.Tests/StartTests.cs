@@ -60,6 +60,31 @@ public class StartTests
         }
     }
 
+    [Fact]
+    public void StartWithoutFile_RunsTheDailyUpdateCheck()
+    {
+        var dataHome = Path.Combine(Path.GetTempPath(), "calteFen.Tests.update");
+        var stamp = Path.Combine(dataHome, "calteFen", "update-check.txt");
+        if (File.Exists(stamp))
+            File.Delete(stamp);
+        using var running = Start("", dataHome);
+        try
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (!File.Exists(stamp))
+            {
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(60), "Keine Update-Prüfung nach dem Start.");
+                Thread.Sleep(250);
+            }
+            Assert.Equal(DateTime.Today, DateTime.Parse(File.ReadAllText(stamp)).Date);
+        }
+        finally
+        {
+            running.Kill();
+            running.WaitForExit();
+        }
+    }
+
     /// <summary>Starts calteFen.exe with its own data folder, so its browser profile is its own.</summary>
     private static Process Start(string arguments, string dataHome)
     {
