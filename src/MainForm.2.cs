@@ -26,12 +26,12 @@ internal sealed partial class MainForm : Form
     private async Task OpenFileAsync(string filePath)
     {
         SetBusy(true, "PDF wird geöffnet …");
-        _documentOpenStopwatch = Stopwatch.StartNew();
         try
         {
             // The previous document is unloaded first so its preview files are deleted before new
             // ones are created.
             if (_workspace is not null || _currentPreviewPath is not null) await UnloadCurrentDocumentAsync();
+            _documentOpenStopwatch = Stopwatch.StartNew();
             var opened = await Task.Run(() => PdfWorkspace.OpenForDisplay(filePath));
             await DisplayWorkspaceAsync(opened);
         }
