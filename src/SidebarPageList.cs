@@ -236,7 +236,7 @@ internal sealed class SidebarPageList : ListBox {
   }
 
   private int VisualItemIndexAt(Point point) {
-    for (int index = Math.Max(0, TopIndex); index < Items.Count; index++) {
+    for (int index = Math.Max(0, TopIndex - 2); index < Items.Count; index++) {
       Rectangle bounds = ContentBounds(index, GetItemRectangle(index));
       if (bounds.Top > ClientSize.Height) break;
       if (bounds.Contains(point)) return index;

@@ -85,11 +85,11 @@ internal sealed class PageDragVisual : IDisposable {
     int maximum = (int)Math.Ceiling(200 * scale);
     // With a source width, the preferred width is kept between the smaller of 96 px (scaled) and
     // the source width, and the source width itself. At 96 DPI, a 150 px label with 9 px padding
-    // prefers 168, and a source of 80 gives 80. Without a source width, the pill is at least 200
+    // prefers 168, and a source of 80 gives 80. Without a source width, the pill is at most 200
     // px (scaled).
     int width = sourceWidth > 0
         ? Math.Clamp(preferred, Math.Min(compact, sourceWidth), sourceWidth)
-        : Math.Max(maximum, preferred);
+        : Math.Min(maximum, preferred);
     int height = Math.Max(1, (int)Math.Round(28 * scale));
     var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
     bitmap.SetResolution(dpi, dpi);
