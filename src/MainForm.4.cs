@@ -475,8 +475,9 @@ internal sealed partial class MainForm : Form
         if (createNewPdf) return;
         if (insertionIndex < 0) return;
         if (existingPdfDropTarget <= 0) return;
+        // A slot past the new-PDF target item is the end of the pages.
         await ApplyPageEditAsync(() => _workspace.MovePagesIntoDocument(
-            fromIndices, insertionIndex, existingPdfDropTarget),
+            fromIndices, Math.Min(insertionIndex, _workspace.PageCount), existingPdfDropTarget),
             fromIndices.Length == 1 ? "Seite verschoben – noch nicht gespeichert." : $"{fromIndices.Length} Seiten gemeinsam verschoben – noch nicht gespeichert.",
             fromIndices.Length);
         if (!_viewerDocumentReady) return;

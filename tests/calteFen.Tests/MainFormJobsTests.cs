@@ -145,8 +145,20 @@ public class MainFormJobsTests : IClassFixture<AppSession>
         _app.WaitUntil(() => !_app.Get<bool>("_busy") && _app.Workspace.Pages[0].SourceIndex == 2, "Übersicht verschoben");
 
         AssertSidebarRowsMeasuredAtTheirIndex();
+        // Dragging the first page in the sidebar to the free space below the rows puts it last.
+        _app.Idle();
+        var (from, below) = _app.Ui(() => (PageList.PointToScreen(new Point(60, PageList.GetItemRectangle(0).Bottom - 24)),
+            PageList.PointToScreen(new Point(60, PageList.ClientSize.Height - 60))));
+        XdoTool($"mousemove {from.X} {from.Y} click 1");
+        Thread.Sleep(500);
+        XdoTool("mousedown 1");
+        for (var y = from.Y + 3; y < below.Y; y += 8)
+            XdoTool($"mousemove {from.X} {y}");
+        XdoTool("mouseup 1");
+        _app.WaitUntil(() => !_app.Get<bool>("_busy") && _app.Workspace.Pages[2].SourceIndex == 2, "in der Seitenleiste ans Ende gezogen");
+        Assert.Empty(_app.TakeMessages());
 
-        Assert.Equal(["Dritte Kirsche", "Zweite Birne", "Erste Apfel"], TextPdfs.Read(_app.SaveAs("geordnet.pdf")));
+        Assert.Equal(["Zweite Birne", "Erste Apfel", "Dritte Kirsche"], TextPdfs.Read(_app.SaveAs("geordnet.pdf")));
     }
 
     /// <summary>Each sidebar row is as high as the window's MeasureItem handler gives for its index now.</summary>
