@@ -101,6 +101,9 @@ internal sealed partial class MainForm : Form
                 AppTitle,
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
+            // As after a failed save, a pending close or exit is cancelled.
+            _closeAfterSuccessfulSave = false;
+            _exitRequested = false;
             return;
         }
 
