@@ -70,12 +70,7 @@ public class StartTests
         using var running = Start("", dataHome);
         try
         {
-            var stopwatch = Stopwatch.StartNew();
-            while (!File.Exists(stamp))
-            {
-                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(60), "Keine Update-Prüfung nach dem Start.");
-                Thread.Sleep(250);
-            }
+            WaitFor(() => File.Exists(stamp), "Keine Update-Prüfung nach dem Start.");
             Assert.Equal(DateTime.Today, DateTime.Parse(File.ReadAllText(stamp)).Date);
         }
         finally
@@ -93,14 +88,15 @@ public class StartTests
         return Process.Start(start)!;
     }
 
-    private static void WaitForWindow(string title)
+    private static void WaitForWindow(string title) =>
+        WaitFor(() => Tools.Run("xdotool", $"search --name \"{title}\"").Trim().Length > 0, "Kein Fenster „" + title + "“.");
+
+    private static void WaitFor(Func<bool> condition, string failure)
     {
         var stopwatch = Stopwatch.StartNew();
-        while (true)
+        while (!condition())
         {
-            if (Tools.Run("xdotool", $"search --name \"{title}\"").Trim().Length > 0)
-                return;
-            Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(60), "Kein Fenster „" + title + "“.");
+            Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(60), failure);
             Thread.Sleep(250);
         }
     }
