@@ -592,13 +592,13 @@ internal sealed partial class MainForm
     {
         // Copy is offered only if every dropped item is a PDF path.
         eventArgs.Effect = !IsInteractionBlocked && eventArgs.AllowedEffect.HasFlag(DragDropEffects.Copy) &&
-            TryGetSidebarPdfs(eventArgs.Data, out _) ? DragDropEffects.Copy : DragDropEffects.None;
+            TryGetDroppedPdfs(eventArgs.Data, out _) ? DragDropEffects.Copy : DragDropEffects.None;
     }
 
     private async Task MainFormOnDragDropAsync(DragEventArgs eventArgs)
     {
         if (IsInteractionBlocked || !eventArgs.AllowedEffect.HasFlag(DragDropEffects.Copy) ||
-            !TryGetSidebarPdfs(eventArgs.Data, out var files))
+            !TryGetDroppedPdfs(eventArgs.Data, out var files))
         {
             return;
         }
@@ -679,7 +679,7 @@ internal sealed partial class MainForm
         }
     }
 
-    private static bool TryGetSidebarPdfs(IDataObject? data, out string[] filePaths)
+    private static bool TryGetDroppedPdfs(IDataObject? data, out string[] filePaths)
     {
         filePaths = Array.Empty<string>();
         // Any blank path or non-.pdf extension rejects the whole drop, so mixed drops are ignored

@@ -12,17 +12,17 @@ internal sealed partial class MainForm : Form
         public void Dispose() => Cursor.Current = Cursors.Default;
     }
 
-    private async void OnSavePaletteFromContextClick(object? sender, EventArgs e)
+    private async void OnSaveContextPdfClick(object? sender, EventArgs e)
     {
         await SaveContextPdfAsync();
     }
 
-    private async void OnCreatePaletteFromSelectedPagesClick(object? sender, EventArgs e)
+    private async void OnCreatePdfFromSelectedClick(object? sender, EventArgs e)
     {
         await CreatePdfFromSelectedAsync();
     }
 
-    private async void OnSavePalettesFromSelectedPagesClick(object? sender, EventArgs e)
+    private async void OnSaveSelectedPdfsClick(object? sender, EventArgs e)
     {
         await SaveSelectedPdfsAsync();
     }

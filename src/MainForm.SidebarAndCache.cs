@@ -379,7 +379,7 @@ internal sealed partial class MainForm : Form
             // appended.
             eventArgs.Effect = !IsInteractionBlocked && (_workspace == null || _viewerDocumentReady) &&
                 (eventArgs.AllowedEffect & DragDropEffects.Copy) != 0 &&
-                TryGetSidebarPdfs(eventArgs.Data, out _) ? DragDropEffects.Copy : DragDropEffects.None;
+                TryGetDroppedPdfs(eventArgs.Data, out _) ? DragDropEffects.Copy : DragDropEffects.None;
             return;
         }
         if (IsInteractionBlocked || !_viewerDocumentReady || (eventArgs.AllowedEffect & DragDropEffects.Move) == 0 ||
@@ -438,7 +438,7 @@ internal sealed partial class MainForm : Form
         {
             _dragSourceIndex = -1;
             if (IsInteractionBlocked || (eventArgs.AllowedEffect & DragDropEffects.Copy) == 0 ||
-                !TryGetSidebarPdfs(eventArgs.Data, out string[]? pdfPaths)) return;
+                !TryGetDroppedPdfs(eventArgs.Data, out string[]? pdfPaths)) return;
             if (_workspace == null) await OpenDroppedPdfsAsync(pdfPaths!);
             else await AppendPdfsAsync(pdfPaths!);
             return;

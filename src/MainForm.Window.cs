@@ -593,9 +593,9 @@ internal sealed partial class MainForm : Form
     {
         _pageMenu.Dispose();
         var menu = new ContextMenuStrip();
-        var savePdfItem = menu.Items.Add("PDF speichern unter …", null, OnSavePaletteFromContextClick);
-        var createSelectedPdfItem = menu.Items.Add("Markierte PDFs als neue PDF-Gruppe anlegen", null, OnCreatePaletteFromSelectedPagesClick);
-        var saveSelectedPdfsItem = menu.Items.Add("Markierte PDFs speichern unter …", null, OnSavePalettesFromSelectedPagesClick);
+        var savePdfItem = menu.Items.Add("PDF speichern unter …", null, OnSaveContextPdfClick);
+        var createSelectedPdfItem = menu.Items.Add("Markierte PDFs als neue PDF-Gruppe anlegen", null, OnCreatePdfFromSelectedClick);
+        var saveSelectedPdfsItem = menu.Items.Add("Markierte PDFs speichern unter …", null, OnSaveSelectedPdfsClick);
         var createPagesItem = menu.Items.Add("Seiten als neues PDF anlegen", null, OnCreateSelectedPagesClick);
         var savePagesItem = menu.Items.Add("Seiten als neues PDF speichern …", null, OnSaveSelectedPagesClick);
         var deletePageItem = menu.Items.Add("Seite löschen", null, OnDeletePageClick);
