@@ -43,7 +43,7 @@ internal sealed partial class MainForm : Form
             """);
         // The test expects the viewer's error message to arrive within three seconds instead of
         // only at a timeout.
-        var failureStopwatch = System.Diagnostics.Stopwatch.StartNew();
+        var failureStopwatch = Stopwatch.StartNew();
         try
         {
             await RequestViewerPdfAsync(_previewDirectory);
@@ -145,7 +145,7 @@ internal sealed partial class MainForm : Form
             }
     }
 
-    protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, Keys keyData)
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         switch (keyData)
         {
@@ -205,20 +205,20 @@ internal sealed partial class MainForm : Form
             switch (result.Outcome)
             {
                 case UpdateOutcome.Ready:
-                    await OfferRestartAsync(result.Version!);
+                    await OfferRestartAsync(result.Version);
                     break;
                 case UpdateOutcome.Current:
                     if (showWhenCurrent)
-                        System.Windows.Forms.MessageBox.Show(
+                        MessageBox.Show(
                             this,
-                            "calteFen " + MainForm.AppVersion + " ist aktuell.",
+                            "calteFen " + AppVersion + " ist aktuell.",
                             "Keine neue Version",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Information);
                     break;
                 case UpdateOutcome.NotInstalled:
                     if (showWhenCurrent)
-                        System.Windows.Forms.MessageBox.Show(
+                        MessageBox.Show(
                             this,
                             "Automatische Updates stehen zur Verfügung, sobald calteFen mit dem Setup installiert wurde. Eine einzeln kopierte calteFen.exe kann sich nicht selbst ersetzen.",
                             "Ohne Installation",
@@ -227,7 +227,7 @@ internal sealed partial class MainForm : Form
                     break;
                 case UpdateOutcome.Failed:
                     if (showWhenCurrent)
-                        System.Windows.Forms.MessageBox.Show(
+                        MessageBox.Show(
                             this,
                             "Es konnte nicht nach Updates gesucht werden. Besteht eine Verbindung zum Internet?",
                             "Suche fehlgeschlagen",
@@ -250,7 +250,7 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        var answer = System.Windows.Forms.MessageBox.Show(
+        var answer = MessageBox.Show(
             this,
             $"calteFen {version} ist bereit. Sie haben {AppVersion}.\n\n" +
             "Jetzt neu starten und übernehmen?",
@@ -343,7 +343,7 @@ internal sealed partial class MainForm : Form
         helpMenu.DropDownItems.Add(
             "&Über calteFen",
             null,
-            (_, _) => System.Windows.Forms.MessageBox.Show(
+            (_, _) => MessageBox.Show(
                 "calteFen " + AppVersion + "\n\nLokale PDF-Anzeige, Texteingabe, Drucken und Seitenbearbeitung.\nKeine Cloud-Funktionen.",
                 "Über calteFen",
                 MessageBoxButtons.OK,

@@ -538,7 +538,7 @@ internal sealed class PdfWorkspace
             using var document = PdfReader.Open(stream, PdfDocumentOpenMode.Import);
             return document.PageCount;
         }
-        catch (PdfSharp.Pdf.IO.PdfReaderException ex)
+        catch (PdfReaderException ex)
         {
             throw new InvalidDataException("Die PDF-Datei ist beschädigt, nicht unterstützt oder kennwortgeschützt.", ex);
         }

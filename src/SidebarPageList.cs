@@ -163,8 +163,8 @@ internal sealed class SidebarPageList : ListBox {
 
   /// <summary>
   /// Moves the content so the centre of the landing slot follows the pointer's anchor. The move
-  /// grows with how far the gap has opened and is capped at ±28 px. With the anchor 40 px below the
-  /// centre and the gap half open, the content moves 20 px.
+  /// grows with how far the gap has opened and is capped at one page row (±28 px). With the anchor
+  /// 40 px below the centre and the gap half open, the content moves 20 px.
   /// </summary>
   private int InsertionAnchorCorrection {
     get {
@@ -177,7 +177,7 @@ internal sealed class SidebarPageList : ListBox {
           (int)Math.Round(InsertionGapHeight * DeviceDpi / 96d));
       float visualExpansion = Math.Clamp(_insertionGapHeight / targetGap, 0, 1);
       return (int)Math.Round(Math.Clamp(
-          (_insertionAnchorY - landingCenter) * visualExpansion, -28, 28));
+          (_insertionAnchorY - landingCenter) * visualExpansion, -PageRowHeight, PageRowHeight));
     }
   }
 
@@ -396,7 +396,7 @@ internal sealed class SidebarPageList : ListBox {
       }
     }
     finally {
-      SendMessage(Handle, WmSetRedraw, (nint)1, nint.Zero);
+      SendMessage(Handle, WmSetRedraw, 1, nint.Zero);
     }
     Invalidate();
   }

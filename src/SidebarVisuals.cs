@@ -90,7 +90,7 @@ internal sealed class PageDragVisual : IDisposable {
     int width = sourceWidth > 0
         ? Math.Clamp(preferred, Math.Min(compact, sourceWidth), sourceWidth)
         : Math.Min(maximum, preferred);
-    int height = Math.Max(1, (int)Math.Round(28 * scale));
+    int height = Math.Max(1, (int)Math.Round(SidebarPageList.PageRowHeight * scale));
     var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
     bitmap.SetResolution(dpi, dpi);
     using Graphics graphics = Graphics.FromImage(bitmap);

@@ -31,7 +31,7 @@ sealed class UpdateService {
         ?? "unbekannt";
 
     /// <summary>Checks, downloads. Never throws, never talks to the user.</summary>
-    public async Task<UpdateResult> CheckAndDownloadAsync(System.Action<int> progress = null) {
+    public async Task<UpdateResult> CheckAndDownloadAsync(Action<int> progress = null) {
         if (!_manager.IsInstalled) return new UpdateResult(UpdateOutcome.NotInstalled, CurrentVersion);
         try {
             // Checked first so a finished download from a previous run is offered again without

@@ -61,8 +61,8 @@ static class WindowsIntegration {
         // An empty value of kind None is all OpenWithProgids needs; the value name alone links the
         // ProgId to .pdf.
         try {
-            openWithProgIds.SetValue(ProgId, System.Array.Empty<byte>(), RegistryValueKind.None);
-        } catch (System.ArgumentException) {
+            openWithProgIds.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
+        } catch (ArgumentException) {
             // Mono's registry has no kind None; an empty string value links the ProgId the same way.
             openWithProgIds.SetValue(ProgId, "", RegistryValueKind.String);
         }
